@@ -497,13 +497,14 @@ namespace UnityEngine
     }
 
     /// <summary>
-    /// Stand-in only: one thing GUI would have drawn, a texture or a label's text, with its rect
-    /// in screen pixels and the GUI.color it was drawn in.
+    /// Stand-in only: one thing GUI would have drawn, a texture or a label's text in its font,
+    /// with its rect in screen pixels and the GUI.color it was drawn in.
     /// </summary>
     public class GUIDraw
     {
         public Texture texture;
         public string text;
+        public Font font;
         public Rect rect;
         public Color color;
     }
@@ -519,10 +520,10 @@ namespace UnityEngine
 
         public static void DrawTexture(Rect r, Texture t) { Record(r, t, null); }
         public static void Box(Rect r, GUIContent c, GUIStyle s) { Record(r, s.normal.background, c.text == "" ? null : c.text); }
-        public static void Label(Rect r, string text, GUIStyle s) { Record(r, null, text); }
+        public static void Label(Rect r, string text, GUIStyle s) { Record(r, null, text, s.font); }
 
         // The rect's corners go through GUI.matrix; the screen rect is the box around them.
-        static void Record(Rect r, Texture t, string text)
+        static void Record(Rect r, Texture t, string text, Font font = null)
         {
             float x0 = float.MaxValue, y0 = float.MaxValue, x1 = float.MinValue, y1 = float.MinValue;
             for (int i = 0; i < 4; i++)
@@ -530,7 +531,7 @@ namespace UnityEngine
                 Vector3 p = matrix.MultiplyPoint3x4(new Vector3(r.x + (i % 2) * r.width, r.y + (i / 2) * r.height, 0f));
                 x0 = Mathf.Min(x0, p.x); y0 = Mathf.Min(y0, p.y); x1 = Mathf.Max(x1, p.x); y1 = Mathf.Max(y1, p.y);
             }
-            drawn.Add(new GUIDraw { texture = t, text = text, rect = new Rect(x0, y0, x1 - x0, y1 - y0), color = color });
+            drawn.Add(new GUIDraw { texture = t, text = text, font = font, rect = new Rect(x0, y0, x1 - x0, y1 - y0), color = color });
         }
     }
 }

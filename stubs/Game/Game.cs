@@ -205,7 +205,10 @@ public class Game
                 + ", VoiceBoost " + (b == null ? "none" : "gain " + b.gain) + ", peak of 0.5: " + Peak(a).ToString("0.00"));
         }
         foreach (GUIDraw d in GUI.drawn)
-            System.Console.WriteLine("drew " + (d.text != null ? "label \"" + d.text + "\"" : "texture " + d.texture.width + "x" + d.texture.height)
-                + " at " + d.rect + " in " + d.color);
+        {
+            string what = d.text == null ? "texture " + d.texture.width + "x" + d.texture.height
+                : "label \"" + d.text + "\" in font " + (d.font != null ? d.font.name : "(default)");
+            System.Console.WriteLine("drew " + what + " at " + d.rect + " in " + d.color);
+        }
     }
 }
