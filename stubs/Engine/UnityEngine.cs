@@ -202,7 +202,7 @@ namespace UnityEngine
 
     public static class Screen
     {
-        // Set by the host.
+        // A 1080p screen unless the host sets another size.
         public static int width { get; set; } = 1920;
         public static int height { get; set; } = 1080;
     }
@@ -236,7 +236,7 @@ namespace UnityEngine
         // Equal within a relative tolerance, so values written and read back as floats still match.
         public static bool Approximately(float a, float b)
         {
-            return Abs(b - a) < Max(1e-6f * Max(Abs(a), Abs(b)), 1.1754944e-38f * 8f);
+            return Abs(b - a) < Max(1e-6f * Max(Abs(a), Abs(b)), 1e-37f);
         }
 
         /// <summary>

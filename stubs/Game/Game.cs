@@ -100,7 +100,7 @@ public class Game
         else if (remote != null && w.Length == 3 && cmd.StartsWith("remote fx ") && int.TryParse(arg, out n))
             remote.SetCustomProperties(new Hashtable { { "GlobalVoiceM_Fx", n } });
         else if (cmd == "show") Show();
-        else System.Console.WriteLine(Usage + (remote == null ? " (remote and show of a room need join first)" : ""));
+        else System.Console.WriteLine(Usage + (remote == null ? " (remote needs join first)" : ""));
     }
 
     // Unity delivers a key both to the Input System keyboard and as an IMGUI event; a frame runs.
