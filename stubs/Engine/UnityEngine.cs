@@ -127,7 +127,7 @@ namespace UnityEngine
 
         static void Collect<T>(Transform t, List<T> r) where T : class
         {
-            foreach (Component c in t.gameObject.comps) if (c is T) r.Add(c as T);
+            r.AddRange(t.gameObject.GetComponents<T>());
             foreach (Transform ch in t.children) Collect(ch, r);
         }
     }
