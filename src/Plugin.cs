@@ -308,8 +308,13 @@ namespace GlobalVoiceM
                 foreach (var a in System.AppDomain.CurrentDomain.GetAssemblies())
                 {
                     if (!a.GetName().Name.StartsWith("Assembly-CSharp")) continue;
-                    foreach (var t in a.GetTypes())
-                        if (t.Name == "FlashlightController") { flashType = t; break; }
+                    // A type that fails to load makes GetTypes throw; the types that did load are
+                    // still searched.
+                    System.Type[] types;
+                    try { types = a.GetTypes(); }
+                    catch (System.Reflection.ReflectionTypeLoadException e) { types = e.Types; }
+                    foreach (var t in types)
+                        if (t != null && t.Name == "FlashlightController") { flashType = t; break; }
                     if (flashType != null) break;
                 }
                 Logger.LogInfo(flashType != null ? "Found FlashlightController" : "FlashlightController not found, using name search");
@@ -407,7 +412,7 @@ namespace GlobalVoiceM
         class Orig
         {
             public float blend, maxDist, minDist, vol, pitch, doppler;
-            public bool lowPass;
+            public bool lowPass, mute;
             public bool applied;
         }
 
@@ -457,8 +462,13 @@ namespace GlobalVoiceM
                 foreach (var a in System.AppDomain.CurrentDomain.GetAssemblies())
                 {
                     if (!a.GetName().Name.StartsWith("Assembly-CSharp")) continue;
-                    foreach (var t in a.GetTypes())
-                        if (t.Name == "PlayerVoiceChat") { voiceType = t; break; }
+                    // A type that fails to load makes GetTypes throw; the types that did load are
+                    // still searched.
+                    System.Type[] types;
+                    try { types = a.GetTypes(); }
+                    catch (System.Reflection.ReflectionTypeLoadException e) { types = e.Types; }
+                    foreach (var t in types)
+                        if (t != null && t.Name == "PlayerVoiceChat") { voiceType = t; break; }
                     if (voiceType != null) break;
                 }
                 Logger.LogInfo(voiceType != null
@@ -537,7 +547,8 @@ namespace GlobalVoiceM
                                 vol = a.volume,
                                 pitch = a.pitch,
                                 doppler = a.dopplerLevel,
-                                lowPass = lpO != null && lpO.enabled
+                                lowPass = lpO != null && lpO.enabled,
+                                mute = a.mute
                             };
                             origs[a] = o;
                         }
@@ -584,6 +595,7 @@ namespace GlobalVoiceM
                         a.volume = o.vol;
                         a.pitch = o.pitch;
                         a.dopplerLevel = o.doppler;
+                        a.mute = o.mute;
                         // restore the game's muffling ONLY here (after global voice ended)
                         AudioLowPassFilter lp = a.GetComponent<AudioLowPassFilter>();
                         if (lp != null) lp.enabled = o.lowPass;
