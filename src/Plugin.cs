@@ -305,18 +305,8 @@ namespace GlobalVoiceM
             {
                 // Set before searching, so the type search runs once even when nothing is found.
                 flashSearched = true;
-                foreach (var a in System.AppDomain.CurrentDomain.GetAssemblies())
-                {
-                    if (!a.GetName().Name.StartsWith("Assembly-CSharp")) continue;
-                    // A type that fails to load makes GetTypes throw; the types that did load are
-                    // still searched.
-                    System.Type[] types;
-                    try { types = a.GetTypes(); }
-                    catch (System.Reflection.ReflectionTypeLoadException e) { types = e.Types; }
-                    foreach (var t in types)
-                        if (t != null && t.Name == "FlashlightController") { flashType = t; break; }
-                    if (flashType != null) break;
-                }
+                // FindGameType still searches the types that did load when one fails to load.
+                flashType = FindGameType("FlashlightController");
                 Logger.LogInfo(flashType != null ? "Found FlashlightController" : "FlashlightController not found, using name search");
             }
             HashSet<Light> found = new HashSet<Light>();
@@ -459,18 +449,8 @@ namespace GlobalVoiceM
             if (!typeSearched)
             {
                 typeSearched = true;
-                foreach (var a in System.AppDomain.CurrentDomain.GetAssemblies())
-                {
-                    if (!a.GetName().Name.StartsWith("Assembly-CSharp")) continue;
-                    // A type that fails to load makes GetTypes throw; the types that did load are
-                    // still searched.
-                    System.Type[] types;
-                    try { types = a.GetTypes(); }
-                    catch (System.Reflection.ReflectionTypeLoadException e) { types = e.Types; }
-                    foreach (var t in types)
-                        if (t != null && t.Name == "PlayerVoiceChat") { voiceType = t; break; }
-                    if (voiceType != null) break;
-                }
+                // FindGameType still searches the types that did load when one fails to load.
+                voiceType = FindGameType("PlayerVoiceChat");
                 Logger.LogInfo(voiceType != null
                     ? "Found PlayerVoiceChat type"
                     : "PlayerVoiceChat type NOT found (global voice cannot work)");
