@@ -417,7 +417,7 @@ namespace GlobalVoiceM
                 {
                     object o = f.GetValue(c);
                     PhotonView pv = o as PhotonView;
-                    if (pv != null && pv != null) return pv;
+                    if (pv != null) return pv;
                     Component comp = o as Component;
                     if (comp != null)
                     {
