@@ -437,7 +437,7 @@ namespace GlobalVoiceM
         // ---------------- Stamina (game bar) ----------------
         float scanTimer;
         System.Type pcType;
-        System.Reflection.FieldInfo fCur, fMaxF, fInst;
+        System.Reflection.FieldInfo fCur, fMax, fInst;
         object pcObj;
         bool geSearched, geOk;
 
@@ -634,11 +634,11 @@ namespace GlobalVoiceM
                 else if ((n.Contains("start") || n.Contains("max")) && mx == null) mx = f;
             }
             fCur = cur;
-            fMaxF = mx;
+            fMax = mx;
             // A current field alone is enough; without a max field, 40 is used.
             geOk = fCur != null;
             Logger.LogInfo(geOk
-                ? "Using game stamina: " + fCur.Name + (fMaxF != null ? " / " + fMaxF.Name : " (no max field)")
+                ? "Using game stamina: " + fCur.Name + (fMax != null ? " / " + fMax.Name : " (no max field)")
                 : "Stamina field not found; using own stamina bar");
         }
 
@@ -668,7 +668,7 @@ namespace GlobalVoiceM
                 object pc = GetPc();
                 if (pc == null) return false;
                 cur = (float)fCur.GetValue(pc);
-                max = fMaxF != null ? (float)fMaxF.GetValue(pc) : 40f;
+                max = fMax != null ? (float)fMax.GetValue(pc) : 40f;
                 // A max near zero is replaced by 40, or by the current value if that is larger, so
                 // energy / max stays finite.
                 if (max < 0.01f) max = Mathf.Max(cur, 40f);
