@@ -930,21 +930,21 @@ namespace GlobalVoiceM
             fillPct = Mathf.Lerp(fillPct, Mathf.Clamp01(energy / max), 1f - Mathf.Exp(-dt * 14f));
 
             // who should be visible: the local player while talking, plus remote players that are talking
-            Dictionary<int, string> show2 = new Dictionary<int, string>();
+            Dictionary<int, string> visible = new Dictionary<int, string>();
             if (facesCfg.Value)
             {
                 // Outside a room the local face uses key -1 and the label "YOU".
-                if (talking) show2[PhotonNetwork.InRoom ? PhotonNetwork.LocalPlayer.ActorNumber : -1] = PhotonNetwork.InRoom ? PhotonNetwork.LocalPlayer.NickName : "YOU";
+                if (talking) visible[PhotonNetwork.InRoom ? PhotonNetwork.LocalPlayer.ActorNumber : -1] = PhotonNetwork.InRoom ? PhotonNetwork.LocalPlayer.NickName : "YOU";
                 if (PhotonNetwork.InRoom)
                     foreach (Player p in PhotonNetwork.PlayerList)
                     {
                         if (p.IsLocal) continue;
                         object raw;
                         bool on = p.CustomProperties.TryGetValue(Prop, out raw) && (raw is bool) && (bool)raw;
-                        if (on) show2[p.ActorNumber] = p.NickName;
+                        if (on) visible[p.ActorNumber] = p.NickName;
                     }
             }
-            foreach (KeyValuePair<int, string> kv in show2)
+            foreach (KeyValuePair<int, string> kv in visible)
                 if (!faces.ContainsKey(kv.Key))
                 {
                     // A random phase in 0 to 2π keeps the faces from bobbing in sync.
@@ -956,7 +956,7 @@ namespace GlobalVoiceM
             foreach (int id in new List<int>(faceOrder))
             {
                 Face f = faces[id];
-                f.target = show2.ContainsKey(id) ? 1f : 0f;
+                f.target = visible.ContainsKey(id) ? 1f : 0f;
                 f.vis = Mathf.Lerp(f.vis, f.target, fk);
                 // A face is removed only once it has fully faded out.
                 if (f.target == 0f && f.vis < 0.01f) { faces.Remove(id); faceOrder.Remove(id); }
