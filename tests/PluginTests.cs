@@ -13,7 +13,7 @@ using Xunit;
 /// and drives it with the start's own commands. The stand-ins' statics are shared, so all tests
 /// run one after another.
 /// </summary>
-public class JobTests : System.IDisposable
+public class PluginTests : System.IDisposable
 {
     readonly string root = Path.Combine(Path.GetTempPath(), "gvm-" + System.Guid.NewGuid().ToString("N"));
     readonly StringWriter log = new StringWriter();
